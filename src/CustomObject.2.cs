@@ -20,7 +20,7 @@ namespace OblaLio
     /// </summary>
     [Serializable]
     public class CustomObjectDef : LayeredDefinitionWithUpdate, ICustomObjectDef, IHasVisibilityDef,
-        IOverrideDefinitionSerialization
+        IOverrideDefinitionSerialization, ISketchCurveContainerDef
     {
         /// <summary>
         /// Every definition of this type shares one update worker key, so updates are grouped with

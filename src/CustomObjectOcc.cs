@@ -12,7 +12,7 @@ namespace OblaLio
     /// Occurrence of a custom object. Geometric queries go to the master and are mapped by
     /// TransformFromMaster; the stored data members are not available on an occurrence.
     /// </summary>
-    public class CustomObjectOcc : LayeredTransformOcc, ICustomObjectOcc, ICustomObject, IEvaluation, IDeleteStateProvider, IHasMoniker<IEvaluation>, IHasMoniker<ICustomObject>, IHasLayer, IHasVisibility, IHasOccurrenceVisibility, IUsesVisualOverrides, ITransformable, ISketchCurveContainer, IHasMoniker<ISketchCurveContainer>, IBounded
+    public class CustomObjectOcc : LayeredTransformOcc, ICustomObjectOcc, ICustomObject, IEvaluation, IDeleteStateProvider, IHasMoniker<IEvaluation>, IHasMoniker<ICustomObject>, IHasLayer, IHasVisibility, IHasOccurrenceVisibility, IUsesVisualOverrides, ITransformable, ISketchCurveContainer, IHasMoniker<ISketchCurveContainer>, IBounded, IOccurrence<ISketchCurveContainer>
     {
         public CustomObjectOcc(ITransformInstance instance, ICustomObject original)
             : base(instance, original)

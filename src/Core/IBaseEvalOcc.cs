@@ -6,7 +6,7 @@ namespace OblaLio.Core
     /// <summary>
     /// Represents an occurrence of a body/CAD/surfaces/curves.
     /// </summary>
-    public interface IBaseEvalOcc : IBaseEval, IOccurrence<IBaseEval>, IEvaluationOcc, ITransformOcc
+    public interface IBaseEvalOcc : IBaseEval, IOccurrence<IBaseEval>, IEvaluationOcc, ITransformOcc, IExtensionObjectOcc
     {
         /// <summary>
         /// Gets the underlying body or object that this occurrence is an occurrence of.
