@@ -169,6 +169,7 @@ namespace OblaLio
         {
             this.type = data.type;
             this.fields = data.fields;
+            this.derivedValues = data.derivedValues;
             this.sceneGraph = data.sceneGraph;
             this.state = data.state;
             this.visibleImage = data.visibleImage;
