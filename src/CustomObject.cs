@@ -86,9 +86,9 @@ namespace OblaLio
         /// <param name="forwarder">The forwarder.</param>
         public static void Initialize(ICustomObjectForwarder forwarder)
         {
-            // Subscribes on every call; calling Initialize twice makes ContextUpdated run twice
-            // per update.
+            // Subscribes once, however often it is called, so ContextUpdated runs once per update.
             Forwarder = forwarder;
+            EvalContext.Updated -= ContextUpdated;
             EvalContext.Updated += ContextUpdated;
         }
 
