@@ -84,7 +84,7 @@ namespace OblaLio.Tests
             Assert.Same(layer, ((BaseEval)marker).Layer);
             Assert.True(custom.IsLocked);
             Assert.True(marker.IsLocked);
-            Assert.True(((ICustomObjectOcc)CustomObject.Create(new Component(part, Matrix.Identity).Content, "gear")).IsLocked == doc.DefaultLayer.IsLocked);
+            Assert.True(new Component(part, Matrix.Identity).Content.GetEquivalentOccurrence(custom).IsLocked);
             Assert.Null(custom.LineStyle);
             Assert.Equal(LineWeight.None, marker.LineWeight);
         }
