@@ -46,7 +46,7 @@ namespace OblaLio.Collections
     {
         public static T GetFirstMember<T>(IEnumerable<T> items) { return items.First(); }
 
-        /// Adds the pairs to target, making it first when it is null.
+        // Adds the pairs to target, making it first when it is null.
         public static void CopyDictionaryOnto<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs, ref Dictionary<TKey, TValue> target)
         {
             if (target == null)

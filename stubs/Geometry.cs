@@ -33,7 +33,7 @@ namespace OblaLio.Geometry
         }
     }
 
-    /// A 4x4 affine matrix, row-major, acting on column points.
+    // A 4x4 affine matrix, row-major, acting on column points.
     public class Matrix
     {
         private readonly double[,] m = new double[4, 4];
@@ -51,7 +51,7 @@ namespace OblaLio.Geometry
             return r;
         }
 
-        /// Maps frame-local coordinates into the space the frame is placed in.
+        // Maps frame-local coordinates into the space the frame is placed in.
         public static Matrix CreateTransformToFrame(IFrame frame) { return ((Frame)frame).Placement; }
 
         public static Matrix operator *(Matrix a, Matrix b)
@@ -81,7 +81,7 @@ namespace OblaLio.Geometry
         IFrame CreateTransformedCopy(Matrix transform);
     }
 
-    /// A frame given by its placement matrix.
+    // A frame given by its placement matrix.
     public class Frame : IFrame
     {
         public Frame(Matrix placement) { Placement = placement; }

@@ -57,7 +57,7 @@ namespace OblaLio
         public bool IsEmpty => value == 0;
     }
 
-    /// Layers of an evaluation's definition, looked up in its document.
+    // Layers of an evaluation's definition, looked up in its document.
     public static class LayerHelper
     {
         public static ILayer GetUpdatedLayer(ILayer cached, IEvaluation eval)
@@ -101,7 +101,7 @@ namespace OblaLio
         bool IsDisposed { get; }
     }
 
-    /// Converts to and from its enum, so a stored value reads back as the enum.
+    // Converts to and from its enum, so a stored value reads back as the enum.
     [Serializable]
     public struct ExtensibleEnum<T> where T : struct
     {
@@ -148,7 +148,7 @@ namespace OblaLio
         protected virtual void Dispose(bool disposing) { IsDisposed = true; }
     }
 
-    /// Work inside the block is refused once the token is cancelled.
+    // Work inside the block is refused once the token is cancelled.
     public sealed class CancellationBlock : IDisposable
     {
         public CancellationBlock(CancellationToken token) { token.ThrowIfCancellationRequested(); }
@@ -186,7 +186,7 @@ namespace OblaLio
         }
     }
 
-    /// Remembers the update state last seen; CheckUpdate tells whether it changed since.
+    // Remembers the update state last seen; CheckUpdate tells whether it changed since.
     public struct CachedDataState
     {
         private IUpdateState state;
@@ -200,7 +200,7 @@ namespace OblaLio
         }
     }
 
-    /// A window holding implicit custom objects.
+    // A window holding implicit custom objects.
     public class Window : Disposable, IImplicitCustomObjectContainer
     {
         private readonly List<IImplicitCustomObject> objects = new List<IImplicitCustomObject>();

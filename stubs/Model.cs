@@ -47,8 +47,8 @@ namespace OblaLio
         bool Equals(IUpdateState other, bool deep);
     }
 
-    /// A definition stamp (no subject; equal only to itself) or a context state: the stamp of its
-    /// subject definition plus the states added by the evaluation.
+    // A definition stamp (no subject; equal only to itself) or a context state: the stamp of its
+    // subject definition plus the states added by the evaluation.
     public class UpdateState : IUpdateState
     {
         private readonly List<IUpdateState> states = new List<IUpdateState>();
@@ -91,7 +91,7 @@ namespace OblaLio
         public bool IsUpdateWorld { get; }
     }
 
-    /// One evaluation per definition, made on first request.
+    // One evaluation per definition, made on first request.
     public class EvalContext : IEvalContext
     {
         public static event EventHandler<EvalContextUpdatedEventArgs> Updated;
@@ -151,7 +151,7 @@ namespace OblaLio
         public event EventHandler StateChanging;
     }
 
-    /// A document with one part, its layers, its presentation and its definitions.
+    // A document with one part, its layers, its presentation and its definitions.
     public class Document : IDocument
     {
         public static event EventHandler DocumentStateChanging;
@@ -194,7 +194,7 @@ namespace OblaLio
                 definitions.Add(definition);
         }
 
-        /// Runs each definition's update through its worker, then tells listeners the context updated.
+        // Runs each definition's update through its worker, then tells listeners the context updated.
         public void Update(bool isUpdateWorld)
         {
             List<LayeredDefinitionWithUpdate> all;
@@ -264,7 +264,7 @@ namespace OblaLio
         public IDefinition Definition { get; }
         public IUpdateState UpdateState { get; private set; }
 
-        /// The evaluation of the parent definition, unless one was set.
+        // The evaluation of the parent definition, unless one was set.
         public IEvaluation Parent
         {
             get { return parent ?? (Definition as LayeredDefinitionWithUpdate)?.Parent?.GetEvaluation(Context); }
@@ -294,7 +294,7 @@ namespace OblaLio
         }
     }
 
-    /// An evaluation with no definition, living in its parent's context.
+    // An evaluation with no definition, living in its parent's context.
     public abstract class ImplicitEvaluation<T> : Evaluation where T : class, IEvaluation
     {
         protected ImplicitEvaluation(IEvaluation parent) : base(parent?.Context, null)
@@ -360,14 +360,14 @@ namespace OblaLio
 
         public virtual bool Update() { return true; }
 
-        /// Undo point: the definition gets a new stamp and the document is about to change.
+        // Undo point: the definition gets a new stamp and the document is about to change.
         protected void Backup()
         {
             UpdateState = new UpdateState();
             Document.RaiseStateChanging(this);
         }
 
-        /// The stand-in's base definition saves nothing of its own.
+        // The stand-in's base definition saves nothing of its own.
         public void GetObjectData(SerializationInfo info, StreamingContext context) { }
     }
 }

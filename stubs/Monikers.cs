@@ -44,8 +44,8 @@ namespace OblaLio
         public bool IsResolvable(IDocument doc, IDefinition def) { return IsDirectlyResolvable(doc, def); }
     }
 
-    /// Resolves a definition in a context, or, with an instance, the occurrence of what the inner
-    /// moniker resolves to.
+    // Resolves a definition in a context, or, with an instance, the occurrence of what the inner
+    // moniker resolves to.
     [Serializable]
     internal class HostMoniker<T> : Moniker<T> where T : class, IEvaluation
     {
@@ -104,7 +104,7 @@ namespace OblaLio
         Matrix Transform { get; }
     }
 
-    /// Places a part elsewhere: its part occurrence is mapped by the transform.
+    // Places a part elsewhere: its part occurrence is mapped by the transform.
     public class Component : ITransformInstance
     {
         public Component(IPart template, Matrix transform)
@@ -153,7 +153,7 @@ namespace OblaLio
         public IEvaluation Original { get; }
         public IEvaluation Master => (Original as IOccurrence)?.Master ?? Original;
 
-        /// The instance transforms, innermost first.
+        // The instance transforms, innermost first.
         public Matrix TransformFromMaster
         {
             get
@@ -179,7 +179,7 @@ namespace OblaLio
 
         public abstract IOccurrence CreateOccurrence(IInstance instance);
 
-        /// The occurrence of eval seen through the same chain of instances as this one.
+        // The occurrence of eval seen through the same chain of instances as this one.
         public T GetEquivalentOccurrence<T>(T eval) where T : class, IEvaluation
         {
             if (eval == null)

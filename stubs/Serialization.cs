@@ -14,10 +14,10 @@ namespace OblaLio.Serialization
 
     public abstract class DeserializationProxy
     {
-        /// Records the proxy type that loading creates.
+        // Records the proxy type that loading creates.
         public static void SetType(SerializationInfo info, Type type) { info.SetType(type); }
 
-        /// The named value, or the default when it was not saved.
+        // The named value, or the default when it was not saved.
         protected static void GetValue<T>(SerializationInfo info, string name, out T value)
         {
             value = default(T);
@@ -27,7 +27,7 @@ namespace OblaLio.Serialization
         }
     }
 
-    /// Saves a definition into a SerializationInfo and loads it back through the recorded proxy.
+    // Saves a definition into a SerializationInfo and loads it back through the recorded proxy.
     public static class Persistence
     {
         public static SerializationInfo Save(IDefinition definition)

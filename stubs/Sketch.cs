@@ -28,7 +28,7 @@ namespace OblaLio.Sketch
 
     public static class SketchHelper
     {
-        /// The box of the container's curve ends under the transform.
+        // The box of the container's curve ends under the transform.
         public static Box GetBoundingBox(ISketchCurveContainer container, Matrix transform)
         {
             return Box.Create(container.SketchCurves
@@ -46,7 +46,7 @@ namespace OblaLio.Sketch
         public virtual bool IsGeneratedCurve => false;
     }
 
-    /// An occurrence of a sketch curve: the original's curve mapped through the instance.
+    // An occurrence of a sketch curve: the original's curve mapped through the instance.
     public abstract class SketchCurveOccBase : Occurrence, ISketchCurve
     {
         protected SketchCurveOccBase(ITransformInstance instance, ISketchCurve original) : base(instance, original) { }
