@@ -14,17 +14,8 @@ using Xunit;
 
 namespace OblaLio.Tests
 {
-    public class CustomObjectTests
+    public class CustomObjectTests : PartTestBase
     {
-        private readonly TestForwarder forwarder = new TestForwarder();
-        private readonly Document doc = new Document();
-        private readonly IEvaluation part;
-
-        public CustomObjectTests()
-        {
-            part = doc.MainPart.GetEvaluation(doc.Context);
-        }
-
         private static Dictionary<string, object> Values(string name, object value)
         {
             return new Dictionary<string, object> { { name, value } };
@@ -38,7 +29,7 @@ namespace OblaLio.Tests
             Assert.Same(part, ((CustomObject)custom).Parent);
             Assert.Same(custom, custom.Definition.GetEvaluation(doc.Context));
 
-            var occ = CustomObject.Create(new Component((IPart)part, Matrix.Identity).Content, "gear");
+            var occ = CustomObject.Create(new Component(part, Matrix.Identity).Content, "gear");
             var master = Assert.IsType<CustomObjectOcc>(occ).Master;
             Assert.IsType<CustomObject>(master);
             Assert.Same(part, ((CustomObject)master).Parent);
@@ -167,7 +158,7 @@ namespace OblaLio.Tests
         [Fact]
         public void OccurrenceMapsTheMasterAndRefusesItsData()
         {
-            var occ = (ICustomObjectOcc)CustomObject.Create(new Component((IPart)part, Matrix.CreateTranslation(0, 0, 5)).Content, "gear");
+            var occ = (ICustomObjectOcc)CustomObject.Create(new Component(part, Matrix.CreateTranslation(0, 0, 5)).Content, "gear");
             var master = occ.Master;
             forwarder.Placements[master] = Matrix.CreateTranslation(1, 0, 0);
             forwarder.References = new List<ITrimmedCurve> { new LineSegment(Point3D.Origin, new Point3D(0, 1, 0)) };
@@ -236,7 +227,7 @@ namespace OblaLio.Tests
             Assert.Same(part, resolved.Parent);
             Assert.Equal(new Point3D(11, 0, 0), resolved.TrimmedCurve.End);
 
-            var occ = (ICustomObjectOcc)custom.CreateOccurrence(new Component((IPart)part, Matrix.CreateTranslation(0, 0, 1)));
+            var occ = (ICustomObjectOcc)custom.CreateOccurrence(new Component(part, Matrix.CreateTranslation(0, 0, 1)));
             var occCurve = Assert.IsAssignableFrom<ICustomObjectSketchCurveOcc>(occ.SketchCurves[0]);
             Assert.Equal(new Point3D(11, 0, 1), occCurve.TrimmedCurve.End);
             Assert.Same(curves[0], occCurve.Master);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace OblaLio.Tests
 {
-    public class PatternLayerExtensionTests
+    public class PatternLayerExtensionTests : PartTestBase
     {
         private class MarkerDef : BaseDef
         {
@@ -23,15 +23,6 @@ namespace OblaLio.Tests
             public Marker(IEvalContext context, IBaseDef def) : base(context, def) { }
 
             public override SceneGraph Rendering => Graph;
-        }
-
-        private readonly TestForwarder forwarder = new TestForwarder();
-        private readonly Document doc = new Document();
-        private readonly IPart part;
-
-        public PatternLayerExtensionTests()
-        {
-            part = (IPart)doc.MainPart.GetEvaluation(doc.Context);
         }
 
         private ICustomObject PlacedAt(double x)

@@ -127,4 +127,19 @@ namespace OblaLio.Tests
         public override int GetPickBoxFilter(ICustomObject custom) => 7;
         public override bool ShowInDesignTree(ICustomObjectDef customDef) => customDef.Type != "hidden";
     }
+
+    /// <summary>
+    /// A document with a part, and a fresh test forwarder handed in.
+    /// </summary>
+    public abstract class PartTestBase
+    {
+        private protected readonly TestForwarder forwarder = new TestForwarder();
+        protected readonly Document doc = new Document();
+        protected readonly IPart part;
+
+        protected PartTestBase()
+        {
+            part = (IPart)doc.MainPart.GetEvaluation(doc.Context);
+        }
+    }
 }

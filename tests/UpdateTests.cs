@@ -4,17 +4,8 @@ using Xunit;
 
 namespace OblaLio.Tests
 {
-    public class UpdateTests
+    public class UpdateTests : PartTestBase
     {
-        private readonly TestForwarder forwarder = new TestForwarder();
-        private readonly Document doc = new Document();
-        private readonly IEvaluation part;
-
-        public UpdateTests()
-        {
-            part = doc.MainPart.GetEvaluation(doc.Context);
-        }
-
         [Fact]
         public void OldStyleUpdatesOncePerUpdateAndSkipsWhenAddInNotLoaded()
         {
