@@ -52,8 +52,8 @@ namespace OblaLio
         private ExtensibleEnum<CustomObjectSelectionOrder> selectionOrder;
 
         /// <summary>
-        /// Defaults to true, so copies and deserialized instances are serialized unless the
-        /// constructor says otherwise.
+        /// Defaults to true, so deserialized instances are serialized unless the constructor says
+        /// otherwise; copies keep the source's value.
         /// </summary>
         private bool isSerialized = true;
         #region constructors
@@ -95,6 +95,7 @@ namespace OblaLio
             visibleImage = other.visibleImage;
             hiddenImage = other.hiddenImage;
             selectionOrder = other.selectionOrder;
+            isSerialized = other.isSerialized;
         }
 
         #endregion

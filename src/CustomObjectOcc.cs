@@ -203,9 +203,9 @@ namespace OblaLio
 
         public void Transform(Matrix transform, bool final)
         {
-            // The transform is applied to the master, composed with this occurrence's placement,
-            // so every occurrence of that master moves too.
-            Master.Transform(transform * TransformFromMaster, final);
+            // The transform is given in this occurrence's space and is carried into master space
+            // before it is applied to the master, so every occurrence of that master moves too.
+            Master.Transform(TransformToMaster * transform * TransformFromMaster, final);
         }
 
         public bool TryGetTransformPath(out ITrimmedCurve trimmedCurve)

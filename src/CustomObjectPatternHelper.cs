@@ -42,9 +42,8 @@ namespace OblaLio
         }
 
         /// <summary>
-        /// Collects the frame origins of the member's live custom objects. Only a single origin
-        /// counts as success; with two or more, origin is set to their centroid but false is still
-        /// returned, so the caller moves on to the next member.
+        /// Collects the frame origins of the member's live custom objects. A single origin is
+        /// returned as it is; with two or more, origin is set to their centroid.
         /// </summary>
         private static bool TryGetCustomObjectPatternMemberOrigin(IEvaluationPatternMember patternMember, out Point3D origin)
         {
@@ -71,7 +70,7 @@ namespace OblaLio
                 return true;
             }
             origin = Point3D.GetCentroid(list.ToArray());
-            return false;
+            return true;
         }
     }
 }

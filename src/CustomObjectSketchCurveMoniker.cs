@@ -49,9 +49,9 @@ namespace OblaLio
             var moniker = obj as CustomObjectSketchCurveMoniker<TEvaluation>;
             if (moniker == null)
                 return false;
-            // Only the custom object moniker is compared. Index and trimmed curve do not affect
-            // equality, which keeps it consistent with GetHashCode.
-            return moniker.customObjectMoniker.Equals(customObjectMoniker);
+            // The custom object moniker and the index are compared; the trimmed curve does not
+            // affect equality. Equal monikers still hash alike.
+            return moniker.index == index && moniker.customObjectMoniker.Equals(customObjectMoniker);
         }
 
         /// <inheritdoc/>

@@ -64,6 +64,48 @@ namespace OblaLio.Geometry
             return r;
         }
 
+        // Gauss-Jordan elimination with partial pivoting on [this | I].
+        public Matrix Inverse
+        {
+            get
+            {
+                var a = (double[,])m.Clone();
+                var r = Identity;
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c;
+                    for (int i = c + 1; i < 4; i++)
+                        if (Math.Abs(a[i, c]) > Math.Abs(a[p, c]))
+                            p = i;
+                    if (a[p, c] == 0)
+                        throw new InvalidOperationException("The matrix is singular.");
+                    for (int j = 0; j < 4; j++)
+                    {
+                        (a[c, j], a[p, j]) = (a[p, j], a[c, j]);
+                        (r.m[c, j], r.m[p, j]) = (r.m[p, j], r.m[c, j]);
+                    }
+                    double d = a[c, c];
+                    for (int j = 0; j < 4; j++)
+                    {
+                        a[c, j] /= d;
+                        r.m[c, j] /= d;
+                    }
+                    for (int i = 0; i < 4; i++)
+                    {
+                        double f = a[i, c];
+                        if (i == c || f == 0)
+                            continue;
+                        for (int j = 0; j < 4; j++)
+                        {
+                            a[i, j] -= f * a[c, j];
+                            r.m[i, j] -= f * r.m[c, j];
+                        }
+                    }
+                }
+                return r;
+            }
+        }
+
         public static Point3D operator *(Matrix a, Point3D p)
         {
             double[] v = { p.X, p.Y, p.Z, 1 };

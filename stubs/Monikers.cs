@@ -164,6 +164,8 @@ namespace OblaLio
             }
         }
 
+        public Matrix TransformToMaster => TransformFromMaster.Inverse;
+
         public IEvalContext Context => Original.Context;
         public IDefinition Definition => Original.Definition;
         public IUpdateState UpdateState => Original.UpdateState;

@@ -178,7 +178,9 @@ namespace OblaLio.Tests
             Assert.Equal(new Point3D(0, 1, 5), references.Single().End);
 
             occ.Transform(Matrix.CreateTranslation(0, 1, 0));
-            Assert.Equal(new Point3D(1, 1, 5), forwarder.Placements[master] * Point3D.Origin);
+            Assert.Equal(new Point3D(1, 1, 0), forwarder.Placements[master] * Point3D.Origin);
+            Assert.True(occ.TryGetTransformFrame(out frame, out transformations));
+            Assert.Equal(new Point3D(1, 1, 5), frame.Origin);
             var copy = Assert.IsType<CustomObjectOcc>(occ.Copy());
             Assert.NotSame(master, copy.Master);
 
@@ -219,6 +221,9 @@ namespace OblaLio.Tests
 
             var second = (CustomObjectSketchCurve)curves[1];
             Assert.Same(second, second.Moniker.Resolve(doc.Context));
+            var first = ((IHasMoniker<IEvaluation>)curves[0]).Moniker;
+            Assert.NotEqual(first, ((IHasMoniker<IEvaluation>)second).Moniker);
+            Assert.False(((Moniker<IEvaluation>)first).ResolvesTo(second));
             Assert.Equal(1, second.ImplicitEvalIndex.Second);
 
             var free = new CustomObjectSketchCurve(part, curves[0].TrimmedCurve, Matrix.Identity, 0);
@@ -278,6 +283,7 @@ namespace OblaLio.Tests
             custom.ImageWhenHidden = 4;
             custom.SelectionOrder = CustomObjectSelectionOrder.ByDistance;
             Assert.False(((IOverrideDefinitionSerialization)custom.Definition).IsSerialized);
+            Assert.False(((IOverrideDefinitionSerialization)custom.Definition.Clone()).IsSerialized);
 
             var loaded = Assert.IsType<CustomObjectDef>(Persistence.Load(Persistence.Save(custom.Definition)));
 

@@ -50,11 +50,14 @@ namespace OblaLio.Tests
             var deleted = (CustomObject)PlacedAt(7);
             deleted.Delete();
             pattern.Members.Add(Member(part, deleted));
-            pattern.Members.Add(Member(PlacedAt(2), PlacedAt(4)));
             Assert.False(pattern.TryGetCustomObjectPatternOrigin(out origin));
-            Assert.Equal(new Point3D(3, 0, 0), origin);
 
+            pattern.Members.Add(Member(PlacedAt(2), PlacedAt(6)));
             pattern.Members.Add(Member(PlacedAt(5)));
+            Assert.True(pattern.TryGetCustomObjectPatternOrigin(out origin));
+            Assert.Equal(new Point3D(4, 0, 0), origin);
+
+            pattern.Members.RemoveAt(1);
             Assert.True(pattern.TryGetCustomObjectPatternOrigin(out origin));
             Assert.Equal(new Point3D(5, 0, 0), origin);
         }
