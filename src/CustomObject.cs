@@ -159,8 +159,8 @@ namespace OblaLio
             if (customsToUpdateAsync.Any() == false)
                 return;
 
-            // The session token cancels the background work; the same token is passed to StartNew,
-            // so cancelling before the task starts means it never runs.
+            // The session token cancels the background work. The task itself starts without it, so
+            // its finally block always runs and disposes the session.
             var sessionState = new SessionState();
             CancellationToken token = sessionState.Token;
             //update asynchronously and when done mark either custom as 'UpToDate' on the main thread
@@ -202,7 +202,7 @@ namespace OblaLio
 
                     sessionState.Dispose();
                 }
-            }, token);
+            });
         }
         #endregion
 

@@ -177,8 +177,7 @@ namespace OblaLio
         /// </remarks>
         public static IImplicitCustomObject Create(IImplicitCustomObjectContainer window, IPart parent, string type)
         {
-            // Only the parent is checked. A null window is accepted, but the Rendering setter and
-            // IsDeleted use it without a check.
+            // Only the parent is checked. A null window is accepted and treated as no window.
             Argument.IsNotNull("parent", parent);
             return new ImplicitCustomObject(window, parent, type);
         }
@@ -267,7 +266,7 @@ namespace OblaLio
                 rendering = value;
                 // The window's scene box depends on the rendering, so it has to be recomputed
                 // after every change.
-                window.InvalidateSceneBox();
+                window?.InvalidateSceneBox();
             }
         }
 
@@ -377,7 +376,7 @@ namespace OblaLio
         {
         }
         /// <inheritdoc/>
-        public bool IsDeleted { get { return isDeleted || Parent.IsDeleted || window.IsDisposed; } }
+        public bool IsDeleted { get { return isDeleted || Parent.IsDeleted || window?.IsDisposed == true; } }
         #endregion
 
         #region IHasMoniker Members

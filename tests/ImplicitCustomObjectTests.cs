@@ -73,6 +73,12 @@ namespace OblaLio.Tests
             compass.ForceDelete();
             Assert.Single(window.ImplicitCustomObjects);
             Assert.True(compass.IsDeleted);
+
+            // With no window at all the object is simply not deleted.
+            var loose = ImplicitCustomObject.Create(null, (IPart)doc.MainPart.GetEvaluation(doc.Context), "compass");
+            loose.Rendering = new SceneGraph(new Graphic(), default(SceneGraphVersion));
+            loose.ForceDelete();
+            Assert.False(loose.IsDeleted);
         }
     }
 }
