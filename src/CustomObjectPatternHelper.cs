@@ -26,7 +26,6 @@ namespace OblaLio
             {
                 return false;
             }
-            new ListPointTable<Point3D>();
             var members = pattern.Members;
             // Members are tried in order and the first member that yields an origin wins; later
             // members are not inspected.

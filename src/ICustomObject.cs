@@ -4,7 +4,6 @@ using OblaLio.Geometry;
 using OblaLio.Sketch;
 using Point3D = OblaLio.Geometry.Point3D;
 using TrimmedCurve = OblaLio.Geometry.TrimmedCurve;
-using DocumentHelper = OblaLio.DocumentHelper;
 using Matrix = OblaLio.Geometry.Matrix;
 using System.Linq;
 using OblaLio.Display;

@@ -55,8 +55,6 @@ namespace OblaLio.Collections
                 target[pair.Key] = pair.Value;
         }
     }
-
-    public class ListPointTable<T> { }
 }
 
 namespace OblaLio.Closures

@@ -377,11 +377,6 @@ namespace OblaLio.Scripting { }
 namespace OblaLio.Nominal.Scripting { }
 namespace OblaLio.Xml.Serialization { }
 
-namespace OblaLio
-{
-    public static class DocumentHelper { }
-}
-
 namespace OblaLio.Nominal
 {
     public interface IComponent { }

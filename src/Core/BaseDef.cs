@@ -5,7 +5,6 @@ using OblaLio.Collections;
 using OblaLio.Geometry;
 using OblaLio.Display;
 using OblaLio.Serialization;
-using DocumentHelper = OblaLio.DocumentHelper;
 
 namespace OblaLio.Core
 {
