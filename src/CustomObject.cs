@@ -261,8 +261,7 @@ namespace OblaLio
             {
                 // An explicit lock on the definition overrides the layer's lock state; null defers
                 // to the layer.
-                bool? result = Definition.IsLocked;
-                return result ?? Layer.IsLocked;
+                return Definition.IsLocked ?? Layer.IsLocked;
             }
             set
             {

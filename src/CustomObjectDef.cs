@@ -366,7 +366,7 @@ namespace OblaLio
 
         ISketchCurveContainer ISketchCurveContainerDef.GetEvaluation(IEvalContext context)
         {
-            return (ISketchCurveContainer) GetEvaluation(context);
+            return GetEvaluation(context);
         }
 
         #endregion

@@ -28,7 +28,7 @@ namespace OblaLio
             // The moniker carries the parent's moniker, the transformed curve and the index
             // together, so a generated curve is resolved through its owner rather than by
             // identity.
-            return new CustomObjectSketchCurveMoniker<TEvaluation>(((IEvaluation)parent).Moniker, transformedTrimmedCurve, index);
+            return new CustomObjectSketchCurveMoniker<TEvaluation>(parent.Moniker, transformedTrimmedCurve, index);
         }
 
         /// <summary>

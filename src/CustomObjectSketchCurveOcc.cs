@@ -72,7 +72,7 @@ namespace OblaLio
         {
             get
             {
-                return (IEvaluation)base.Parent;
+                return base.Parent;
             }
             set
             {

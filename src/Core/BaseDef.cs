@@ -55,8 +55,7 @@ namespace OblaLio.Core
             if (!base.Update())
                 return false;
 
-            var document = Document;
-            DocManager.Instance.GetContext(document);
+            DocManager.Instance.GetContext(Document);
             return true;
         }
 

@@ -55,7 +55,7 @@ namespace OblaLio.Core
             }
             set
             {
-                base.Parent = (IEvaluation)value;
+                base.Parent = value;
             }
         }
 

@@ -93,8 +93,7 @@ namespace OblaLio.Core
         {
             get
             {
-                // The master must implement IExtensionObject, which IBaseEval guarantees.
-                return ((IExtensionObject)Master).Rendering;
+                return Master.Rendering;
             }
         }
     }
