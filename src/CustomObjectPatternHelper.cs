@@ -32,7 +32,7 @@ namespace OblaLio
             for (int i = 0; i < members.Count; i++)
             {
                 var patternMember = members[i];
-                if (CustomObjectPatternHelper.TryGetCustomObjectPatternMemberOrigin(patternMember, out origin))
+                if (TryGetCustomObjectPatternMemberOrigin(patternMember, out origin))
                 {
                     return true;
                 }
@@ -59,13 +59,13 @@ namespace OblaLio
                     list.Add(frame.Origin);
                 }
             }
-            if (!list.Any<Point3D>())
+            if (!list.Any())
             {
                 return false;
             }
             if (list.Count == 1)
             {
-                origin = CollectionHelper.GetFirstMember<Point3D>(list);
+                origin = CollectionHelper.GetFirstMember(list);
                 return true;
             }
             origin = Point3D.GetCentroid(list.ToArray());
